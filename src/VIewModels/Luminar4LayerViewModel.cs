@@ -5,7 +5,6 @@ using Common.Localizer.Helpers;
 using Common.MVVM.DataModels;
 using Luminar.Core.Documents;
 using Luminar.Layers.ViewModels;
-using Luminar.Utils;
 using Prism.Commands;
 
 namespace Luminar.Layers.VIewModels

@@ -5,7 +5,6 @@ using Luminar.Core.Documents;
 using Luminar.Core.Interfaces;
 using Luminar.Layers.Models;
 using Luminar.Layers.ViewModels;
-using Luminar.Utils;
 using Common.Core.Interfaces;
 
 namespace Luminar.Layers.VIewModels
