@@ -120,6 +120,15 @@ public class LayerViewModelTests : DocumentTests
     }
 
     [Fact]
+    public void ShowsTheFilterStrengthRoundedToAWholePercent()
+    {
+        AddAdjustmentRow(out var layer);
+        LayersService.SetFiltersAmount(Document, layer.ID, 0.29, default);
+
+        Assert.Equal(29, new Luminar4LayerViewModel(layer, Document).FiltersAmount);
+    }
+
+    [Fact]
     public void GivesTheBaseRowOnlyDuplicate()
     {
         var baseLayer = Document.CurrentLayer;

@@ -640,8 +640,8 @@ namespace Luminar.Layers.VIewModels
                 return;
 
             // The model reports opacity as a fraction and the view model holds a whole percent, so
-            // 0.456 becomes 45. The cast truncates rather than rounds.
-            layer.Opacity = (int)(opacity * 100);
+            // 0.456 becomes 46, rounded to the nearest.
+            layer.Opacity = (int)Math.Round(opacity * 100);
         }
 
         private void OnLayerMoved(uint movedLayerID, uint movedOverLayerID)

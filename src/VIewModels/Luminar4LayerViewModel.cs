@@ -148,8 +148,8 @@ namespace Luminar.Layers.VIewModels
 
         private int CalculateFiltersAmount(double filtersAmount)
         {
-            // Truncates toward zero, so 0.999 gives 99, not 100.
-            return (int)(filtersAmount * 100);
+            // Rounds to the nearest whole percent, so 0.29 gives 29 although 0.29 * 100 falls just below.
+            return (int)System.Math.Round(filtersAmount * 100);
         }
     }
 }
