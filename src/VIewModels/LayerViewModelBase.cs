@@ -202,7 +202,7 @@ namespace Luminar.Layers.VIewModels
 
         protected void UpdateSelectionBlendMode()
         {
-            foreach (var item in _blendModeMenuItems ?? Enumerable.Empty<ICommonMenuItem>())
+            foreach (var item in _blendModeMenuItems)
             {
                 item.IsSelected = Equals(item.CommandParameter, BlendMode);
             }
