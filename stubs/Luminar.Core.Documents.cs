@@ -61,8 +61,7 @@ namespace Luminar.Core.Documents
         /// <summary>Opens an image: one locked base layer, current, its pixels in the cache.</summary>
         public LuminarImageDocument(string imagePath)
         {
-            Original = IOContainer.Instance.Resolve<ITextureLoader>().LoadImage(
-                IOContainer.Instance.Resolve<IImageReaderWrapper>(), imagePath, false, false, CancellationToken);
+            Original = Load(imagePath, CancellationToken);
             var baseLayer = new Layer(NextID(), "Original", LayerTypeEnum.Image, LayerImageTypeEnum.UsedOriginalImage,
                 Path.GetFileName(imagePath), Original) { IsBaseLayer = true };
             CacheManager.Store(baseLayer.CacheNameImageFile, Original);
@@ -86,6 +85,13 @@ namespace Luminar.Core.Documents
 
         /// <summary>The opened image; its size is the size of every mask.</summary>
         internal IMiplImage Original { get; }
+
+        /// <summary>Reads an image file through the host's texture loader.</summary>
+        internal static IMiplImage Load(string fileName, CancellationToken cancellationToken)
+        {
+            return IOContainer.Instance.Resolve<ITextureLoader>().LoadImage(
+                IOContainer.Instance.Resolve<IImageReaderWrapper>(), fileName, false, false, cancellationToken);
+        }
 
         internal uint NextID() => (uint)Interlocked.Increment(ref _lastID);
 

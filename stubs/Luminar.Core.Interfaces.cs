@@ -10,13 +10,11 @@ namespace Luminar.Core.Interfaces
     using System.Threading;
     using Common.Core.Enums;
     using Common.Core.Interfaces;
-    using Common.Infrastructure.ApplicationEnvironment;
     using Common.Infrastructure.Enums;
     using Luminar.Core.Documents;
     using MiplWrapper;
     using SixLabors.ImageSharp;
     using SixLabors.ImageSharp.PixelFormats;
-    using Unity;
 
     public interface ILayersService
     {
@@ -94,8 +92,7 @@ namespace Luminar.Core.Interfaces
         public void AddImageLayer(ILuminarImageDocument document, string fileName, CancellationToken cancellationToken)
         {
             var doc = (LuminarImageDocument)document;
-            var image = IOContainer.Instance.Resolve<ITextureLoader>().LoadImage(
-                IOContainer.Instance.Resolve<IImageReaderWrapper>(), fileName, false, false, cancellationToken);
+            var image = LuminarImageDocument.Load(fileName, cancellationToken);
             Add(doc, new Layer(doc.NextID(), Path.GetFileNameWithoutExtension(fileName), LayerTypeEnum.Image, LayerImageTypeEnum.LoadedImage, fileName, image), doc.CurrentLayer);
         }
 
