@@ -104,9 +104,12 @@ public class LayersModel
         return Document?.Layers ?? Array.Empty<ILayer>();
     }
 
+    /// <summary>
+    /// A cancelled selection is passed on to the panel, which goes back to the current layer.
+    /// </summary>
     public void SetCurrentLayer(uint layerID)
     {
-        Run(document => document.LayersService.SetCurrentLayer(document, layerID, document.CancellationToken));
+        Document?.LayersService?.SetCurrentLayer(Document, layerID, Document.CancellationToken);
     }
 
     public void SetCurrentLayout(uint layerID)

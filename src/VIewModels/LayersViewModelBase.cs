@@ -406,8 +406,8 @@ namespace Luminar.Layers.VIewModels
         }
 
         /// <summary>
-        /// Selecting null is ignored. OperationCanceledException from the model is swallowed, so a
-        /// cancelled selection leaves the panel as it was.
+        /// Selecting null is ignored. OperationCanceledException from the model is swallowed, and a
+        /// cancelled selection puts the panel back on the model's current layer.
         /// </summary>
         internal void SelectLayer(LayerViewModelBase layer)
         {
@@ -433,6 +433,7 @@ namespace Luminar.Layers.VIewModels
             }
             catch (OperationCanceledException)
             {
+                CurrentLayer = _layers.FirstOrDefault(x => x.ID == _container.CurrentImageDocument.CurrentLayer.ID);
             }
         }
 
@@ -458,6 +459,7 @@ namespace Luminar.Layers.VIewModels
             }
             catch (OperationCanceledException)
             {
+                CurrentLayer = _layers.FirstOrDefault(x => x.ID == _container.CurrentImageDocument.CurrentLayer.ID);
             }
         }
 
