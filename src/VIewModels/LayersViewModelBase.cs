@@ -330,7 +330,7 @@ namespace Luminar.Layers.VIewModels
             _layersModel.LayerOpacityChanged += OnLayerOpacityChanged;
             _layersModel.LayerMaskChanged += OnLayerMaskChanged;
             _layersModel.LayerPreviewImageChanged += OnLayerPreviewImageChanged;
-            _layersModel.CreateLuminosityMask += OnCreateLiminosityMask;
+            _layersModel.CreateLuminosityMask += OnCreateLuminosityMask;
             _layersModel.LayerEnabledChanged += OnLayerEnabledChanged;
             InitPopupMenuAddLayer();
         }
@@ -670,9 +670,9 @@ namespace Luminar.Layers.VIewModels
         /// This is async void because it is an event handler. Exceptions from the awaited call are
         /// not observed by the caller.
         /// </summary>
-        private async void OnCreateLiminosityMask(uint layoutId)
+        private async void OnCreateLuminosityMask(uint layerID)
         {
-            await _layersModel.AddLuminosityMaskToLayerAsync(layoutId);
+            await _layersModel.AddLuminosityMaskToLayerAsync(layerID);
         }
 
         /// <summary>
