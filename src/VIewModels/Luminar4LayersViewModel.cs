@@ -32,13 +32,13 @@ namespace Luminar.Layers.VIewModels
             UpdateLayers();
         }
 
-        private void OnCurrentLayerChanged(ILayer layerModel)
+        private void OnCurrentLayerChanged(ILayer layer)
         {
             // Skips reselecting when the panel already shows this layer as current, which avoids a
             // selection loop back into the model.
-            if (CurrentLayer?.ID != layerModel.ID)
+            if (CurrentLayer?.ID != layer.ID)
             {
-                LayerViewModelBase vm = Layers.FirstOrDefault(x => x.ID == layerModel.ID);
+                LayerViewModelBase vm = Layers.FirstOrDefault(x => x.ID == layer.ID);
                 if (vm != null)
                 {
                     SelectLayer(vm);
@@ -111,13 +111,13 @@ namespace Luminar.Layers.VIewModels
             // The model lists layers bottom-up, and the first one is the locked background layer.
             if (layers.Any())
             {
-                Luminar4LayerViewModel backgoundVM = new Luminar4LayerViewModel(layers.FirstOrDefault(), _container.CurrentImageDocument, true);
+                Luminar4LayerViewModel backgroundVM = new Luminar4LayerViewModel(layers.FirstOrDefault(), _container.CurrentImageDocument, true);
                 if (Common.Plugin.PluginManager.Instance.IsPluginMode)
                 {
-                    backgoundVM.Name = Common.Plugin.PluginManager.Instance.OriginalImageName;
+                    backgroundVM.Name = Common.Plugin.PluginManager.Instance.OriginalImageName;
                 }
 
-                layerViewModels.Insert(0, backgoundVM);
+                layerViewModels.Insert(0, backgroundVM);
             }
 
             // Each insert at index 0 reverses the order, so the top layer ends up first. For
