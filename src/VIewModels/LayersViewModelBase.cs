@@ -474,11 +474,11 @@ namespace Luminar.Layers.VIewModels
         /// </summary>
         private void AddImageLayerCommandExecute()
         {
-            var OpenFileDialog = FileDialogHelper.CreateOpenFileDialog(false);
+            var openFileDialog = FileDialogHelper.CreateOpenFileDialog(false);
 
-            if (OpenFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                _layersModel.AddImageLayer(OpenFileDialog.FileName);
+                _layersModel.AddImageLayer(openFileDialog.FileName);
             }
         }
 
