@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Common.Core.Enums;
 using Common.Files.Helpers;
@@ -347,7 +346,7 @@ namespace Luminar.Layers.VIewModels
                 new LuminarPopupMenuItem
                 {
                     Name = "Add New Adjustment Layer...".Translate(),
-                    Command = (ICommand)AddLayerCommand,
+                    Command = AddLayerCommand,
                     ImageWidth = 18,
                     ImageHeight = 14,
                     Image =
@@ -366,7 +365,7 @@ namespace Luminar.Layers.VIewModels
                 new LuminarPopupMenuItem
                 {
                     Name = "Add New Image Layer...".Translate(),
-                    Command = (ICommand)AddImageLayerCommand,
+                    Command = AddImageLayerCommand,
                     ImageWidth = 19,
                     ImageHeight = 14,
                     Image =
@@ -385,7 +384,7 @@ namespace Luminar.Layers.VIewModels
                 new LuminarPopupMenuItem
                 {
                     Name = "Create Stamped Layer".Translate(),
-                    Command = (ICommand)CreateStampedLayerCommand,
+                    Command = CreateStampedLayerCommand,
                     ImageWidth = 19,
                     ImageHeight = 14,
                     Image =
@@ -579,7 +578,7 @@ namespace Luminar.Layers.VIewModels
 
         private bool CreatePresetCommandCanExecute()
         {
-            return (_layersModel.CanCreatePreset() == true) && true;
+            return _layersModel.CanCreatePreset() == true;
         }
 
         /// <summary>
