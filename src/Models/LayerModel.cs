@@ -157,7 +157,7 @@ public class LayerModel
     }
 
     /// <summary>
-    /// Returns blend mode after dmouse over exit.
+    /// Returns blend mode after mouse over exit.
     /// </summary>
     public void ReturnBlendModeAfterPreview(uint layerID, MiplBlendMode blendMode)
     {
@@ -329,7 +329,7 @@ public class LayerModel
     }
 
     /// <summary>
-    /// Method returns availibility of past opearation.
+    /// Method returns availability of paste operation.
     /// </summary>
     /// <returns><c>bool</c> which show is mask can paste or not.</returns>
     public bool IsCanPasteMask()
